@@ -59,7 +59,9 @@ namespace WelraRix.Eftpos.Tests
     {
       Exception error = null;
       int pressed = 0;
-      Thread ui = new Thread(() =>
+      ManualResetEvent done = new ManualResetEvent(false);
+
+      UserInterface.Post(state =>
       {
         try
         {
@@ -93,13 +95,32 @@ namespace WelraRix.Eftpos.Tests
         {
           error = ex;
         }
+        done.Set();
+      }, null);
+
+      Assert.True(done.WaitOne(TimeSpan.FromSeconds(60)), "The job did not end; seen: " + string.Join(" / ", this.Seen));
+      Assert.Null(error);
+      Assert.Equal(presses.Length, pressed);
+    }
+
+    // Mono's WinForms posts to the first thread that made a window, so every job runs on this one
+    static readonly SynchronizationContext UserInterface = StartUserInterface();
+
+    static SynchronizationContext StartUserInterface()
+    {
+      SynchronizationContext context = null;
+      ManualResetEvent started = new ManualResetEvent(false);
+      Thread ui = new Thread(() =>
+      {
+        context = new WindowsFormsSynchronizationContext();
+        started.Set();
+        Application.Run();
       }) { IsBackground = true };
 
       ui.SetApartmentState(ApartmentState.STA);
       ui.Start();
-      Assert.True(ui.Join(TimeSpan.FromSeconds(60)), "The job did not end; seen: " + string.Join(" / ", this.Seen));
-      Assert.Null(error);
-      Assert.Equal(presses.Length, pressed);
+      started.WaitOne();
+      return context;
     }
 
     static IEnumerable<Control> Controls(Control parent)
