@@ -549,7 +549,7 @@ namespace WelraRix.Eftpos.SmartlinkLite
 
           _EftposAction.EftposStatus = EftposAction.eStatus.Success;
 
-          return;
+          break;
 
         case EftposAction.eAction.GetTerms:
         case EftposAction.eAction.SettlementEnquiry:
@@ -559,7 +559,7 @@ namespace WelraRix.Eftpos.SmartlinkLite
           
           _EftposAction.EftposStatus = EftposAction.eStatus.Success;
 
-          return;
+          break;
 
         case EftposAction.eAction.SettlementCutover:
         case EftposAction.eAction.SettlementInquiry:
