@@ -82,10 +82,8 @@ namespace WelraRix.Eftpos.Tests
 
               this.Seen.Add(form.Text + ": " + shown);
               pressed++;
-              if (button == null)
-                form.Close();
-              else
-                button.PerformClick();
+              // pressed after this tick, as a press that opens a dialog holds the timer until it closes
+              form.BeginInvoke(button == null ? (Action)form.Close : button.PerformClick);
             };
             timer.Start();
             job(this.Controller);
