@@ -453,7 +453,7 @@ namespace WelraRix.Eftpos.SmartlinkLite
       switch (_EftposAction.ActionToDo)
       {
         //Reconciliation
-        case WelraRix.Eftpos.Base.EftposAction.eAction.SettlementCutover:
+        case EftposAction.eAction.SettlementCutover:
           this.CallPaymentProvider((provider) =>
           {
             MessageObject request = provider.CreateRequest("Acquirer.Settlement.Cutover", null);
@@ -463,7 +463,7 @@ namespace WelraRix.Eftpos.SmartlinkLite
           break;
 
         //Reconciliation
-        case WelraRix.Eftpos.Base.EftposAction.eAction.SettlementInquiry:
+        case EftposAction.eAction.SettlementInquiry:
           this.CallPaymentProvider((provider) =>
           {
             MessageObject request = provider.CreateRequest("Acquirer.Settlement.Inquiry", null);
@@ -473,7 +473,7 @@ namespace WelraRix.Eftpos.SmartlinkLite
           break;
 
         //Print again
-        case WelraRix.Eftpos.Base.EftposAction.eAction.ReprintReceipt:
+        case EftposAction.eAction.ReprintReceipt:
           this.CallPaymentProvider((provider) =>
           {
             this.LogAdd("Beginning ReprintReceipt");
@@ -481,7 +481,7 @@ namespace WelraRix.Eftpos.SmartlinkLite
           }, SmartlinkLiteReturnData.SmartLinkLiteActionType.SimpleAction);
           break;
 
-        case WelraRix.Eftpos.Base.EftposAction.eAction.Setup:
+        case EftposAction.eAction.Setup:
 
           this.CallPaymentProvider((provider) =>
           {
